@@ -147,16 +147,16 @@ internal sealed record WorkListRow(
     string Name,
     DateTimeOffset StartedAt,
     DateTimeOffset? FinishedAt,
-    TokenAnswer Tokens)
+    TokenAnswer? Tokens)
 {
     /// <summary>
     /// Stamps a record into the host's local zone, omitting the finish it does not have.
     /// </summary>
     /// <param name="record">The record.</param>
-    /// <param name="tokens">The tokens that fell inside the record's span.</param>
+    /// <param name="tokens">The tokens that fell inside the record's span; null while open.</param>
     /// <param name="zone">The host's local zone.</param>
     /// <returns>The row.</returns>
-    public static WorkListRow From(WorkRecord record, TokenAnswer tokens, TimeZoneInfo zone) =>
+    public static WorkListRow From(WorkRecord record, TokenAnswer? tokens, TimeZoneInfo zone) =>
         new(
             record.Id,
             record.Name,
