@@ -35,7 +35,7 @@ public sealed class UsageCacheService(DataPaths paths, ILogger<UsageCacheService
 
     /// <summary>
     /// Returns null for a missing file, unreadable or malformed JSON, or a JSON null body; a
-    /// summary that does load always has UsageAvailable set to true.
+    /// summary that does load always has IsAuthenticated set to true.
     /// </summary>
     public UsageSummary? TryLoad()
     {
@@ -111,7 +111,7 @@ public sealed class UsageCacheService(DataPaths paths, ILogger<UsageCacheService
         /// DisplayName are dropped. A file holding only FetchedAt therefore yields three null
         /// buckets, no extra usage, HasFiveHourLimit true and no scoped limits.
         /// </summary>
-        public UsageSummary ToSummary() => new(FiveHour?.ToModel(), SevenDay?.ToModel(), SevenDayOpus?.ToModel(), ExtraUsage?.ToModel(), UsageAvailable: true, FetchedAt)
+        public UsageSummary ToSummary() => new(FiveHour?.ToModel(), SevenDay?.ToModel(), SevenDayOpus?.ToModel(), ExtraUsage?.ToModel(), IsAuthenticated: true, FetchedAt)
         {
             HasFiveHourLimit = HasFiveHourLimit ?? true,
             ScopedLimits = ScopedLimits?.Where(l => !string.IsNullOrWhiteSpace(l.DisplayName)).Select(l => l.ToModel()).ToList() ?? [],

@@ -134,7 +134,7 @@ public sealed class UsagePollingService : BackgroundService
         // cannot cancel it.
         CancellationTokenSource? debounce = null;
 
-        void OnChanged(object sender, FileSystemEventArgs _)
+        void OnChanged(object sender, FileSystemEventArgs e)
         {
             debounce?.Cancel();
             debounce = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);

@@ -18,8 +18,11 @@ public static class ClaudeCodeCommands
     public const string ClaudeProgram = "claude";
     public const string WslProgram = "wsl.exe";
 
-    /// <summary>Hand the project directory across the WSL boundary.</summary>
-    public const string WslEnv = "CLAUDE_PROJECT_DIR/u:WSL_DISTRO_NAME/u";
+    /// <summary>
+    /// Hand the project directory and distro from WSL to the Windows server it starts (/w), the
+    /// folder unchanged in its /mnt form.
+    /// </summary>
+    public const string WslEnv = "CLAUDE_PROJECT_DIR/w:WSL_DISTRO_NAME/w";
 
     /// <summary>
     /// "-q" is what makes the output a list of names: plain "wsl -l" writes UTF-16 with entries

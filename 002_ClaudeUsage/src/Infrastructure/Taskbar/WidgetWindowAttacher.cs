@@ -268,10 +268,10 @@ internal sealed class WidgetWindowAttacher : IWidgetAttacher
         switch (view.Mode)
         {
             case UsageDisplayMode.WaitingForData:
-                _window.ShowStatus("Warte auf Daten…", dimmed: false);
+                _window.ShowStatus("Warte auf Daten…", canStartSession: false);
                 break;
             case UsageDisplayMode.NoSession:
-                _window.ShowStatus("Keine Session", dimmed: true);
+                _window.ShowStatus("Keine Session", canStartSession: true);
                 break;
             case UsageDisplayMode.Data:
                 // The first two rows fill the widget, and a missing row is passed as its default
