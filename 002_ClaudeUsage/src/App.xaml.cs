@@ -91,9 +91,10 @@ public partial class App : Application
         UsageDatabase.Migrate(paths);
 
         var settings = sp.GetRequiredService<UserSettingsService>();
-        sp.GetRequiredService<AppThemeController>().Apply(ThemeResolver.ParseSetting(settings.Theme));
         var mainWindow = sp.GetRequiredService<MainWindow>();
         sp.GetRequiredService<TrayService>().Start(mainWindow);
+        // Applied once the main window and the tray popup exist, so both take the saved theme.
+        sp.GetRequiredService<AppThemeController>().Apply(ThemeResolver.ParseSetting(settings.Theme));
         var widget = sp.GetRequiredService<TaskbarWidgetService>();
         widget.OpenMainWindowRequested += (_, _) => mainWindow.ShowPage(settingsPage: false);
         widget.OpenSettingsRequested += (_, _) => mainWindow.ShowPage(settingsPage: true);

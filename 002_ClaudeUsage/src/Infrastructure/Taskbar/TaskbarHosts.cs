@@ -11,23 +11,6 @@ using Microsoft.Extensions.Logging;
 
 namespace ClaudeUsage.Infrastructure.Taskbar;
 
-/// <summary>A taskbar the widget window is embedded in.</summary>
-internal interface ITaskbarHost
-{
-    /// <summary>The taskbar window the widget is a child of; zero when detached.</summary>
-    nint Parent { get; }
-
-    /// <summary>True while the last placement did not take or was undone by the taskbar.</summary>
-    bool NeedsPlacement { get; }
-
-    bool Attach(nint taskbar);
-
-    /// <summary>Moves the widget to `rect`, in the taskbar's client pixels.</summary>
-    void Place(PixelRect rect);
-
-    void Detach();
-}
-
 /// <summary>Embeds the widget as a child window of a composited taskbar.</summary>
 internal class ChildTaskbarHost(Window window, ILogger logger) : ITaskbarHost
 {
