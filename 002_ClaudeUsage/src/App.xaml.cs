@@ -108,10 +108,9 @@ public partial class App : Application
     {
         if (_host is not null)
         {
-            _host.Services.GetRequiredService<TaskbarWidgetService>().Dispose();
-            _host.Services.GetRequiredService<TrayService>().Stop();
             _host.Services.GetRequiredService<IUpdateService>().ApplyPendingUpdateOnExit();
             _host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
+            // Disposing the host disposes the tray icon, the taskbar widget and the theme watchers.
             _host.Dispose();
         }
         base.OnExit(e);

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the Wpf.Ui theme manager, which no registry here serves. It keeps the applied theme
- * and paints the open windows' background and text in it; backdrops and accents are not drawn.
+ * Stand-in for the Wpf.Ui theme manager, which no registry here serves. It paints the open windows'
+ * background and text in the applied theme; backdrops and accents are not drawn.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -11,21 +11,16 @@ namespace Wpf.Ui.Appearance;
 /// <summary>The application's theme.</summary>
 public enum ApplicationTheme
 {
-    Unknown,
     Dark,
     Light,
-    HighContrast,
 }
 
 /// <summary>Applies a theme to the application's windows.</summary>
 public static class ApplicationThemeManager
 {
-    public static ApplicationTheme Current { get; private set; } = ApplicationTheme.Unknown;
-
     public static void Apply(ApplicationTheme theme, WindowBackdropType backgroundEffect = WindowBackdropType.Mica,
         bool updateAccent = true)
     {
-        Current = theme;
         var dark = theme == ApplicationTheme.Dark;
         var background = new SolidColorBrush(dark ? Color.FromRgb(0x20, 0x20, 0x20) : Color.FromRgb(0xF3, 0xF3, 0xF3));
         var text = new SolidColorBrush(dark ? Colors.White : Colors.Black);

@@ -22,9 +22,5 @@ public class ToggleSwitch : System.Windows.Controls.CheckBox
 /// <summary>The backdrop a window asks for.</summary>
 public enum WindowBackdropType
 {
-    None,
-    Auto,
     Mica,
-    Acrylic,
-    Tabbed,
 }

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         Show();
         WindowState = WindowState.Normal;
         Activate();
-        if (settingsPage) OnSettingsClick(this, new RoutedEventArgs());
+        if (settingsPage) ShowSettings();
     }
 
     protected override void OnClosing(CancelEventArgs e)
@@ -69,7 +69,9 @@ public partial class MainWindow : Window
 
     private void OnSessionsClick(object sender, RoutedEventArgs e) => Pages.Navigate(_sessions);
 
-    private void OnSettingsClick(object sender, RoutedEventArgs e)
+    private void OnSettingsClick(object sender, RoutedEventArgs e) => ShowSettings();
+
+    private void ShowSettings()
     {
         Pages.Navigate(_settingsPage);
         // Finding Claude Code and reading its registrations runs once, when the settings first open.

@@ -18,8 +18,9 @@ internal sealed class ChildDragGesture
         _layout = layout;
         _mode = mode;
         var x = CursorX(layout);
-        _edge = WidgetPlacement.EdgeAt(layout.Rect, x);
-        _grabFromRight = layout.Rect.Right - x;
+        var rect = layout.Rect;
+        _edge = WidgetPlacement.EdgeAt(rect, x);
+        _grabFromRight = rect.Right - x;
     }
 
     public static ChildDragGesture Begin(WidgetChildLayout layout, WidgetInteraction mode) => new(layout, mode);

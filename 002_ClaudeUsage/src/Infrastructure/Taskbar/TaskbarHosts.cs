@@ -14,7 +14,6 @@ namespace ClaudeUsage.Infrastructure.Taskbar;
 /// <summary>Embeds the widget as a child window of a composited taskbar.</summary>
 internal class ChildTaskbarHost(Window window, ILogger logger) : ITaskbarHost
 {
-    protected readonly ILogger Logger = logger;
     private bool _placed;
 
     protected nint Widget => new WindowInteropHelper(window).EnsureHandle();
@@ -30,7 +29,7 @@ internal class ChildTaskbarHost(Window window, ILogger logger) : ITaskbarHost
             (style | TaskbarNative.WS_CHILD | TaskbarNative.WS_CLIPSIBLINGS) & ~TaskbarNative.WS_POPUP);
         if (TaskbarNative.SetParent(Widget, taskbar) == nint.Zero)
         {
-            Logger.LogWarning("SetParent onto taskbar {Taskbar} failed", taskbar);
+            logger.LogWarning("SetParent onto taskbar {Taskbar} failed", taskbar);
             TaskbarNative.SetWindowLong(Widget, TaskbarNative.GWL_STYLE, style);
             return false;
         }
