@@ -32,7 +32,7 @@ public static class ApplicationThemeManager
         foreach (Window window in application.Windows)
         {
             // Windows that draw their own see-through background, such as the taskbar widget, keep it.
-            if (!window.AllowsTransparency)
+            if (!window.AllowsTransparency && window.Background is not SolidColorBrush { Color.A: 0 })
             {
                 window.Background = background;
                 window.Foreground = text;

@@ -40,7 +40,10 @@ public partial class MainWindow : Window
         InitializeComponent();
         WindowBoundsKeeper.Restore(this, settings.MainWindowBounds);
         Pages.Navigate(dashboard);
-        Loaded += async (_, _) => await Banner.CheckForUpdateAsync();
+        Loaded += async (_, _) =>
+        {
+            if (_settings.AutoCheckUpdates) await Banner.CheckForUpdateAsync();
+        };
     }
 
     public UpdateBannerViewModel Banner { get; }
