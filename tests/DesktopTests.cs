@@ -1,6 +1,8 @@
+using System.Text.Json;
 using ClaudeUsage.Data;
 using ClaudeUsage.Infrastructure.Claude;
 using ClaudeUsage.Infrastructure.ClaudeCode;
+using ClaudeUsage.Infrastructure.Forwarding;
 using ClaudeUsage.Infrastructure.Settings;
 using ClaudeUsage.Infrastructure.Taskbar;
 using ClaudeUsage.Usage;
@@ -33,6 +35,11 @@ public sealed class DesktopTests
         settings.Theme = "Dark";
         settings.StoreWidgetPlacement(1920, 12, 150);
         settings.MainWindowBounds = new WindowBounds(10, 20, 800, 600, Maximised: true);
+        settings.RememberLastTab = true;
+        settings.LastTab = "SessionsPage";
+        settings.ForwardEnabled = true;
+        settings.ForwardFilePath = "usage.json";
+        settings.ForwardHttpUrl = "http://localhost/usage";
 
         var next = new UserSettingsService(paths, NullLogger<UserSettingsService>.Instance);
 
@@ -41,6 +48,11 @@ public sealed class DesktopTests
         Assert.Equal(12, next.WidgetOffsets[1920]);
         Assert.Equal(150, next.WidgetWidth);
         Assert.Equal(new WindowBounds(10, 20, 800, 600, true), next.MainWindowBounds);
+        Assert.True(next.RememberLastTab);
+        Assert.Equal("SessionsPage", next.LastTab);
+        Assert.True(next.ForwardEnabled);
+        Assert.Equal("usage.json", next.ForwardFilePath);
+        Assert.Equal("http://localhost/usage", next.ForwardHttpUrl);
 
         File.WriteAllText(paths.SettingsPath, "{ not json");
         Assert.True(new UserSettingsService(paths, NullLogger<UserSettingsService>.Instance).ShowTaskbarWidget);
@@ -67,6 +79,32 @@ public sealed class DesktopTests
         var debug = DataPaths.Debug(Folder());
         new UsageCacheService(debug, NullLogger<UsageCacheService>.Instance).TrySave(summary);
         Assert.False(File.Exists(debug.CachePath));
+    }
+
+    [Fact]
+    public async Task A_reading_with_data_is_forwarded_as_JSON_and_a_failed_write_stays_in_the_status()
+    {
+        var root = Folder();
+        var settings = new UserSettingsService(DataPaths.Release(root), NullLogger<UserSettingsService>.Instance);
+        var forwarder = new UsageForwarder(settings, new HttpClient(), NullLogger<UsageForwarder>.Instance);
+        var reading = new UsageSummary(Bucket(12), Bucket(40), null, null, IsAuthenticated: true);
+        settings.ForwardEnabled = true;
+        settings.ForwardFilePath = Path.Combine(root, "missing", "usage.json");
+
+        await forwarder.ForwardAsync(reading);
+
+        Assert.False(forwarder.Active);
+        Assert.StartsWith("Fehler: ", forwarder.Status);
+
+        settings.ForwardFilePath = Path.Combine(root, "usage.json");
+        await forwarder.ForwardAsync(reading with { IsAuthenticated = false });
+        Assert.False(File.Exists(settings.ForwardFilePath));
+
+        await forwarder.ForwardAsync(reading);
+
+        Assert.True(forwarder.Active);
+        Assert.StartsWith("Zuletzt weitergeleitet", forwarder.Status);
+        Assert.Equal(40, JsonSerializer.Deserialize<UsageSummary>(File.ReadAllText(settings.ForwardFilePath))?.SevenDay?.Utilization);
     }
 
     [Fact]

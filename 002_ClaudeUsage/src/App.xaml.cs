@@ -2,8 +2,8 @@
  * The entry point. Velopack's install and update hooks run first and may end the process there.
  * Then the data paths are picked, settings and cache are moved from the legacy folder, and the
  * database is migrated, as the MCP server does. The host registers every service, view model and
- * page; the main window, tray icon, saved theme and taskbar widget are set up on the UI thread
- * before the hosted services (usage polling, transcript ingest, update checks) start.
+ * page; the main window, tray icon, saved theme, taskbar widget and usage forwarding are set up on
+ * the UI thread before the hosted services (usage polling, transcript ingest, update checks) start.
  */
 using System.Net.Http;
 using System.Windows;
@@ -13,6 +13,7 @@ using ClaudeUsage.Features.Sessions;
 using ClaudeUsage.Features.Settings;
 using ClaudeUsage.Infrastructure.Claude;
 using ClaudeUsage.Infrastructure.ClaudeCode;
+using ClaudeUsage.Infrastructure.Forwarding;
 using ClaudeUsage.Infrastructure.Settings;
 using ClaudeUsage.Infrastructure.Taskbar;
 using ClaudeUsage.Infrastructure.Theme;
@@ -61,6 +62,7 @@ public partial class App : Application
         services.AddSingleton<UsagePollingService>();
         services.AddHostedService(sp => sp.GetRequiredService<UsagePollingService>());
         services.AddHostedService<TranscriptIngestService>();
+        services.AddSingleton<UsageForwarder>();
         services.AddSingleton<IUpdateService, UpdateService>();
         services.AddHostedService<UpdateScheduler>();
         services.AddSingleton<IProcessRunner, ProcessRunner>();
@@ -99,6 +101,9 @@ public partial class App : Application
         widget.OpenMainWindowRequested += (_, _) => mainWindow.ShowPage(settingsPage: false);
         widget.OpenSettingsRequested += (_, _) => mainWindow.ShowPage(settingsPage: true);
         widget.Start();
+        var poller = sp.GetRequiredService<UsagePollingService>();
+        var forwarder = sp.GetRequiredService<UsageForwarder>();
+        poller.LatestChanged += async (_, _) => await forwarder.ForwardAsync(poller.Latest);
         mainWindow.Show();
 
         await _host.StartAsync();

@@ -1,7 +1,7 @@
 /*
  * The app's window: the dashboard, sessions and settings pages in one frame and the update banner
  * above them. Its bounds are restored from the settings before it first shows and saved when it
- * closes. Closing only hides it to the tray, unless the tray's exit is under way.
+ * closes. Each page shown is stored, and the window opens on it when the settings ask for that. Closing only hides it to the tray, unless the tray's exit is under way.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -39,7 +39,10 @@ public partial class MainWindow : Window
         DataContext = this;
         InitializeComponent();
         WindowBoundsKeeper.Restore(this, settings.MainWindowBounds);
-        Pages.Navigate(dashboard);
+        Pages.Navigated += (_, e) => _settings.LastTab = e.Content.GetType().Name;
+        var lastTab = settings.RememberLastTab ? settings.LastTab : null;
+        if (lastTab == nameof(SettingsPage)) ShowSettings();
+        else Pages.Navigate(lastTab == nameof(SessionsPage) ? sessions : dashboard);
         Loaded += async (_, _) =>
         {
             if (_settings.AutoCheckUpdates) await Banner.CheckForUpdateAsync();

@@ -4,15 +4,19 @@
  * its matching On…Changed hook, which either persists the value through the settings service,
  * toggles startup registration, or forwards it to the taskbar widget service. The time-bar colour
  * carries extra state: a preset list whose selection flags must follow the current colour, and a
- * popup flag that two commands open and close. The nested section view models for updates and the
+ * popup flag that two commands open and close. The forwarding settings are persisted as well; their
+ * state line comes from the usage forwarder. The nested section view models for updates and the
  * assistant are only exposed for binding.
  */
+using ClaudeUsage.Data;
+using ClaudeUsage.Infrastructure.Forwarding;
 using ClaudeUsage.Infrastructure.Settings;
 using ClaudeUsage.Infrastructure.Taskbar;
 using ClaudeUsage.Infrastructure.Theme;
 using ClaudeUsage.Infrastructure.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
 
 namespace ClaudeUsage.Features.Settings;
 
@@ -22,6 +26,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private readonly StartupService _startupService;
     private readonly TaskbarWidgetService _taskbarWidget;
     private readonly AppThemeController _themeController;
+    private readonly UsageForwarder _forwarder;
 
     /// <summary>
     /// Each [ObservableProperty] field gets a generated public property whose setter raises change
@@ -57,6 +62,29 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty]
     private TaskbarChoice _selectedTaskbar;
+
+    [ObservableProperty]
+    private bool _rememberLastTab;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ForwardActive))]
+    [NotifyPropertyChangedFor(nameof(ForwardStatus))]
+    private bool _forwardEnabled;
+
+    [ObservableProperty]
+    private string? _forwardFilePath;
+
+    [ObservableProperty]
+    private string? _forwardHttpUrl;
+
+    public bool ForwardActive => _forwarder.Active;
+
+    public string ForwardStatus => _forwarder.Status;
+
+    public string SettingsPath { get; }
+
+    /// <summary>The folder that the app runs from.</summary>
+    public string AppBackupDirectory { get; } = AppContext.BaseDirectory;
 
     public IReadOnlyList<TaskbarChoice> AvailableTaskbars { get; }
 
@@ -112,7 +140,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         UserSettingsService settingsService,
         StartupService startupService,
         TaskbarWidgetService taskbarWidget,
-        AppThemeController themeController)
+        AppThemeController themeController,
+        UsageForwarder forwarder,
+        DataPaths paths)
     {
         Updates = updates;
         ClaudeCode = claudeCode;
@@ -120,6 +150,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         _startupService = startupService;
         _taskbarWidget = taskbarWidget;
         _themeController = themeController;
+        _forwarder = forwarder;
+        SettingsPath = paths.SettingsPath;
 
         // Assigning backing fields rather than properties skips the change hooks, so loading
         // neither writes values back to the services nor reapplies the theme.
@@ -137,6 +169,15 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Maps the stored taskbar identifier onto one of the taskbars that are currently
         // available.
         _selectedTaskbar = TaskbarChoices.Find(AvailableTaskbars, _settingsService.WidgetTaskbar);
+        _rememberLastTab = _settingsService.RememberLastTab;
+        _forwardEnabled = _settingsService.ForwardEnabled;
+        _forwardFilePath = _settingsService.ForwardFilePath;
+        _forwardHttpUrl = _settingsService.ForwardHttpUrl;
+        _forwarder.Changed += (_, _) =>
+        {
+            OnPropertyChanged(nameof(ForwardActive));
+            OnPropertyChanged(nameof(ForwardStatus));
+        };
     }
 
     /// <summary>
@@ -153,6 +194,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void ResetWidgetPosition()
     {
         _taskbarWidget.ResetWidgetPosition();
+    }
+
+    [RelayCommand]
+    private void PickFile()
+    {
+        var dialog = new SaveFileDialog { Filter = "JSON (*.json)|*.json", DefaultExt = ".json", FileName = ForwardFilePath ?? "usage.json" };
+        if (dialog.ShowDialog() == true)
+            ForwardFilePath = dialog.FileName;
     }
 
     [RelayCommand]
@@ -237,5 +286,25 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (value is null)
             return;
         _taskbarWidget.SetTaskbar(value.MonitorDeviceName);
+    }
+
+    partial void OnRememberLastTabChanged(bool value)
+    {
+        _settingsService.RememberLastTab = value;
+    }
+
+    partial void OnForwardEnabledChanged(bool value)
+    {
+        _settingsService.ForwardEnabled = value;
+    }
+
+    partial void OnForwardFilePathChanged(string? value)
+    {
+        _settingsService.ForwardFilePath = value;
+    }
+
+    partial void OnForwardHttpUrlChanged(string? value)
+    {
+        _settingsService.ForwardHttpUrl = value;
     }
 }

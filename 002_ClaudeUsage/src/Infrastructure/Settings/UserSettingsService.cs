@@ -57,6 +57,17 @@ public sealed class UserSettingsService
 
     public WindowBounds? MainWindowBounds { get => _file.MainWindowBounds; set => Save(() => _file.MainWindowBounds = value); }
 
+    public bool RememberLastTab { get => _file.RememberLastTab; set => Save(() => _file.RememberLastTab = value); }
+
+    /// <summary>The type name of the page the main window showed last.</summary>
+    public string? LastTab { get => _file.LastTab; set => Save(() => _file.LastTab = value); }
+
+    public bool ForwardEnabled { get => _file.ForwardEnabled; set => Save(() => _file.ForwardEnabled = value); }
+
+    public string? ForwardFilePath { get => _file.ForwardFilePath; set => Save(() => _file.ForwardFilePath = value); }
+
+    public string? ForwardHttpUrl { get => _file.ForwardHttpUrl; set => Save(() => _file.ForwardHttpUrl = value); }
+
     /// <summary>The widget's width in DIP.</summary>
     public double WidgetWidth => _file.WidgetWidth;
 
@@ -144,6 +155,11 @@ public sealed class UserSettingsService
         public bool AutoInstallUpdates { get; set; }
         public DateTimeOffset? LastCheckedAt { get; set; }
         public WindowBounds? MainWindowBounds { get; set; }
+        public bool RememberLastTab { get; set; }
+        public string? LastTab { get; set; }
+        public bool ForwardEnabled { get; set; }
+        public string? ForwardFilePath { get; set; }
+        public string? ForwardHttpUrl { get; set; }
         public double WidgetWidth { get; set; } = 200;
         public Dictionary<int, double> WidgetOffsets { get; set; } = new();
         public double? WidgetOffset { get; set; }
