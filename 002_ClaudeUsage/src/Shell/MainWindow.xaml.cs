@@ -1,7 +1,8 @@
 /*
  * The app's window: the dashboard, sessions and settings pages in one frame and the update banner
  * above them. Its bounds are restored from the settings before it first shows and saved when it
- * closes. Each page shown is stored, and the window opens on it when the settings ask for that. Closing only hides it to the tray, unless the tray's exit is under way.
+ * closes. Each page shown is stored, and the window opens on it when the settings ask for that.
+ * Closing only hides it to the tray, unless the tray's exit is under way.
  */
 using System.ComponentModel;
 using System.Windows;
