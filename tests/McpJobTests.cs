@@ -105,6 +105,9 @@ public sealed class McpJobTests : IDisposable
 
         Assert.Equal(40, answer.GetProperty("main").GetProperty("output").GetInt64());
         Assert.Equal(1, answer.GetProperty("sessions").GetInt32());
+        // A Windows session may pass an empty distro: the folder is still one of Windows.
+        var empty = _scratch.Get<TokenQuery>().Run(Scratch.ProjectDir, "", DateTimeOffset.Parse("2026-11-20T00:00Z"));
+        Assert.Equal(40, empty.Main.Output);
     }
 
     [Fact]

@@ -45,7 +45,7 @@ internal static class ProjectLookup
     /// </summary>
     public static string NoProjectMessage(string path, string? distro) =>
         $"No project is known for the path {path}"
-        + (distro is null ? "" : $" in the WSL distribution {distro}")
+        + (string.IsNullOrEmpty(distro) ? "" : $" in the WSL distribution {distro}")
         + ": no transcript message was read in it or a folder above it, "
         + "and the key of its repository is not in the database.";
 
@@ -70,8 +70,8 @@ internal static class ProjectLookup
     /// </summary>
     public static Project? Find(UsageDbContext db, string path, string? distro)
     {
-        // A null distro means a Windows folder, matched against messages whose source is windows.
-        var source = distro ?? WindowsSource;
+        // A null or empty distro means a Windows folder, matched against messages whose source is windows.
+        var source = string.IsNullOrEmpty(distro) ? WindowsSource : distro;
 
         // The distinct folders are loaded first and filtered in memory, because PathMatch is plain
         // C# code run on each string.

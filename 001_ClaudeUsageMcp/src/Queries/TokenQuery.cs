@@ -38,7 +38,7 @@ internal sealed class TokenQuery(
     /// Sums the recorded tokens of a project's main session and its subagents within a time window.
     /// </summary>
     /// <param name="path">A project of Claude Code on this computer (a path on a Windows session, a path inside the named WSL distro on a Linux session).</param>
-    /// <param name="distro">The WSL distro the session runs in on Linux. Null on Windows.</param>
+    /// <param name="distro">The WSL distro the session runs in on Linux. Null or empty on Windows.</param>
     /// <param name="since">The start of the window: its opening edge is included.</param>
     /// <param name="until">
     /// The end of the window: its closing edge is not. Defaults to now, so a window ends no later than the

@@ -121,6 +121,12 @@ public sealed partial class UpdateSectionViewModel : ObservableObject
                 _updateService.RestartToApplyUpdate();
             }
         }
+        catch (Exception ex)
+        {
+            // A failed check or restart is shown in place of the checking text, not rethrown on
+            // the UI thread.
+            UpdateStatus = $"Prüfung fehlgeschlagen: {ex.Message}";
+        }
         finally
         {
             // Re-enables the command even when the check throws.

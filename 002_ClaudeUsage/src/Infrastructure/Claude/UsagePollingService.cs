@@ -38,8 +38,8 @@ public sealed class UsagePollingService : BackgroundService
     private readonly UserSettingsService _settings;
     private readonly ILogger<UsagePollingService> _logger;
     /// <summary>
-    /// Each distinct note is logged only once per process run; the lock is there because the poll
-    /// loop and the watcher tasks can both reach Apply at the same time.
+    /// Each distinct note is logged only once per process run; the lock keeps the set safe
+    /// whichever thread runs Apply.
     /// </summary>
     private readonly HashSet<string> _seenNotes = new(StringComparer.Ordinal);
 
@@ -54,6 +54,7 @@ public sealed class UsagePollingService : BackgroundService
     /// </summary>
     private bool _reauthTriggered;
     private DateTimeOffset? _lastSuccessfulFetchUtc;
+    private readonly SemaphoreSlim _applyGate = new(1, 1);
 
     public UsagePollingService(
         ClaudeUsageReader reader,
@@ -84,7 +85,18 @@ public sealed class UsagePollingService : BackgroundService
 
     private async Task FetchAndApplyAsync(CancellationToken cancellationToken)
     {
-        Apply(await _reader.GetUsageSummaryAsync(cancellationToken));
+        var result = await _reader.GetUsageSummaryAsync(cancellationToken);
+        // The poll loop, the watcher tasks and the dashboard can all reach Apply; one runs at a
+        // time, so the streak, the re-auth flag and Latest are not changed concurrently.
+        await _applyGate.WaitAsync(cancellationToken);
+        try
+        {
+            Apply(result);
+        }
+        finally
+        {
+            _applyGate.Release();
+        }
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -137,6 +149,8 @@ public sealed class UsagePollingService : BackgroundService
         void OnChanged(object sender, FileSystemEventArgs e)
         {
             debounce?.Cancel();
+            // Disposing the cancelled source removes its registration on stoppingToken.
+            debounce?.Dispose();
             debounce = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
             var token = debounce.Token;
 

@@ -149,6 +149,7 @@ public partial class TaskbarWidgetWindow : Window
         _displayState = WidgetDisplayState.Normal;
         BarsGrid.Visibility = Visibility.Visible;
         StatusText.Visibility = Visibility.Collapsed;
+        UpdateCursor();
 
         var b5 = top?.Bucket;
         var b7 = bottom?.Bucket;
