@@ -59,11 +59,10 @@ public sealed record UsageBucket(
             {
                 // Bucket runs out before the reset — show when it will be exhausted.
                 var elapsed = WindowDuration - (ResetsAt!.Value - now);
-                // This value is in seconds: the percent still left divided by the percent used per
-                // elapsed second. For example, 40% used after 7200 s gives 60 * 7200 / 40 = 10800
-                // s.
-                var hoursToFull = (100.0 - Utilization) * elapsed.TotalSeconds / Utilization;
-                var exhaustAt = now.AddSeconds(hoursToFull);
+                // The percent still left divided by the percent used per elapsed second. For example,
+                // 40% used after 7200 s gives 60 * 7200 / 40 = 10800 s.
+                var secondsToFull = (100.0 - Utilization) * elapsed.TotalSeconds / Utilization;
+                var exhaustAt = now.AddSeconds(secondsToFull);
                 return exhaustAt < ResetsAt!.Value
                     ? $"Prognose: ~{projected:F0}%, voll {FormatHoursToTimeAndDay(exhaustAt)}"
                     : "Prognose: voll vor Reset";
