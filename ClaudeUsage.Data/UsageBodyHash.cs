@@ -25,10 +25,8 @@ public static partial class UsageBodyHash
 
     public static string Compute(string body)
     {
-        string canonical = TruncateResetsAt(body);
-        byte[] bytes = Encoding.UTF8.GetBytes(canonical);
         // The result is always 64 lowercase hex characters.
-        return Convert.ToHexStringLower(SHA256.HashData(bytes));
+        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(TruncateResetsAt(body))));
     }
 
     /// <summary>

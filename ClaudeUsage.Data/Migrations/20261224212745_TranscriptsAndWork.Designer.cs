@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 #nullable disable
 
-namespace ClaudeUsage.Data.src.Migrations
+namespace ClaudeUsage.Data.Migrations
 {
     [DbContext(typeof(UsageDbContext))]
     [Migration("20261224212745_TranscriptsAndWork")]

@@ -2,7 +2,7 @@
 
 #nullable disable
 
-namespace ClaudeUsage.Data.src.Migrations
+namespace ClaudeUsage.Data.Migrations
 {
     /// <inheritdoc />
     public partial class TranscriptsAndWork : Migration
