@@ -30,12 +30,12 @@ public sealed class TranscriptIngestor(
         var stopwatch = Stopwatch.StartNew();
         projectKeys.ClearCache();
 
-        // Collects the third element each successful source returns, which is its resolved project
-        // keys, compared ordinally, so a key returned by two sources counts once in the result.
-        var machinesSeen = new HashSet<string>(StringComparer.Ordinal);
+        // Collects the project keys each successful source returns, compared ordinally, so a key
+        // returned by two sources counts once in the result.
+        var projectsSeen = new HashSet<string>(StringComparer.Ordinal);
         var filesFound = 0;
-        var messagesRead = 0;
-        var messagesStored = 0;
+        var newMessages = 0;
+        var updatedMessages = 0;
 
         foreach (var source in discovery.Discover())
         {
@@ -61,21 +61,21 @@ public sealed class TranscriptIngestor(
             // A null result means the source's run failed, so none of its counts are added.
             if (result is { } counts)
             {
-                messagesRead += counts.Read;
-                messagesStored += counts.Stored;
-                machinesSeen.UnionWith(counts.Machines);
+                newMessages += counts.New;
+                updatedMessages += counts.Updated;
+                projectsSeen.UnionWith(counts.ProjectKeys);
             }
         }
 
         return new IngestResult(
             filesFound,
-            messagesRead,
-            messagesStored,
-            machinesSeen.Count,
+            newMessages,
+            updatedMessages,
+            projectsSeen.Count,
             stopwatch.Elapsed);
     }
 
-    private (int Read, int Stored, IEnumerable<string> Machines)? IngestSource(
+    private (int New, int Updated, IEnumerable<string> ProjectKeys)? IngestSource(
         TranscriptSource source,
         List<string> paths,
         CancellationToken cancellationToken)
@@ -84,10 +84,10 @@ public sealed class TranscriptIngestor(
         // this same run has read to the end.
         var offsets = store.GetOffsets(paths);
         // Maps each resolved project key to its store id, so each key is looked up in the store at
-        // most once per source run; its keys become the source's returned third element.
+        // most once per source run; its keys are the project keys the source returns.
         var projectIds = new Dictionary<string, long>(StringComparer.Ordinal);
-        var messagesRead = 0;
-        var messagesStored = 0;
+        var newMessages = 0;
+        var updatedMessages = 0;
 
         // The offsets, the projects and the messages of one source commit together:
         // a failure part-way would otherwise leave the offsets ahead of the messages
@@ -104,9 +104,9 @@ public sealed class TranscriptIngestor(
                 currentPath = path;
                 // A path with no stored offset gets 0 from GetValueOrDefault, so a file seen for
                 // the first time is read from its start.
-                var (read, stored) = IngestFile(run, source, path, offsets.GetValueOrDefault(path), projectIds);
-                messagesRead += read;
-                messagesStored += stored;
+                var (inserted, updated) = IngestFile(run, source, path, offsets.GetValueOrDefault(path), projectIds);
+                newMessages += inserted;
+                updatedMessages += updated;
             }
             run.Commit();
         }
@@ -121,14 +121,14 @@ public sealed class TranscriptIngestor(
                 currentPath);
             return null;
         }
-        return (messagesRead, messagesStored, projectIds.Keys);
+        return (newMessages, updatedMessages, projectIds.Keys);
     }
 
     /// <summary>
     /// The pair returned is the upsert's (Inserted, Updated) counts, which the caller adds to its
-    /// read and stored totals.
+    /// new and updated totals.
     /// </summary>
-    private (int Read, int Stored) IngestFile(
+    private (int Inserted, int Updated) IngestFile(
         TranscriptStoreRun run,
         TranscriptSource source,
         string path,
