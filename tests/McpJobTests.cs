@@ -10,8 +10,8 @@ using ModelContextProtocol.Protocol;
 namespace ClaudeUsage.Tests;
 
 /// <summary>
-/// Each tool and each command of 001, answered from a scratch database that the real ingestor and
-/// SnapshotStore filled.
+/// Each tool and each command of ClaudeUsage.Mcp, answered from a scratch database that the real
+/// ingestor and SnapshotStore filled.
 /// </summary>
 public sealed class McpJobTests : IDisposable
 {

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace ClaudeUsage.Tests;
 
 /// <summary>
-/// A scratch profile: a migrated database, a transcript folder, and the services that 001 joins.
+/// A scratch profile: a migrated database, a transcript folder, and the services that ClaudeUsage.Mcp joins.
 /// </summary>
 internal sealed class Scratch : IDisposable
 {
