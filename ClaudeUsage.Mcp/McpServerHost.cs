@@ -6,7 +6,6 @@ using ClaudeUsage.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using MelLogLevel = Microsoft.Extensions.Logging.LogLevel;
 using ModelContextProtocol.Server;
 
 namespace ClaudeUsage.Mcp;
@@ -22,8 +21,8 @@ internal static class McpServerHost
         builder.Logging.ClearProviders();
         // A Trace threshold sends every console log line to standard error, leaving standard
         // output to the protocol messages.
-        builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = MelLogLevel.Trace);
-        builder.Logging.SetMinimumLevel(MelLogLevel.Information);
+        builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
+        builder.Logging.SetMinimumLevel(LogLevel.Information);
         // Entity Framework Core categories log only Warning and above.
         builder.Logging.AddFilter("Microsoft.EntityFrameworkCore", LogLevel.Warning);
 

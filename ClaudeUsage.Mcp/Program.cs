@@ -7,6 +7,7 @@
 using ClaudeUsage.Data;
 using ClaudeUsage.Mcp;
 using ClaudeUsage.Mcp.Projects;
+using ClaudeUsage.Mcp.Queries;
 using Microsoft.Extensions.DependencyInjection;
 
 // ClaudeUsage.Mcp.exe is one binary with two modes: with no arguments it serves the MCP tools
@@ -24,9 +25,9 @@ if (args.Length == 0)
 // The provider is disposed when the program returns, after Run has printed its answer.
 using var provider = new ServiceCollection().AddClaudeUsageMcp(paths).BuildServiceProvider();
 var command = new CommandLine(
-    provider.GetRequiredService<ClaudeUsage.Mcp.Queries.UsageQuery>(),
-    provider.GetRequiredService<ClaudeUsage.Mcp.Queries.TokenQuery>(),
-    provider.GetRequiredService<ClaudeUsage.Mcp.Queries.WorkQuery>(),
+    provider.GetRequiredService<UsageQuery>(),
+    provider.GetRequiredService<TokenQuery>(),
+    provider.GetRequiredService<WorkQuery>(),
     provider.GetRequiredService<SessionEnvironment>(),
     provider.GetRequiredService<TimeZoneInfo>(),
     Console.Out,

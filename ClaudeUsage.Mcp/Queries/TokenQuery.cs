@@ -45,7 +45,7 @@ internal sealed class TokenQuery(
     /// answer.
     /// </param>
     /// <returns>The token sums of the window, per model and per session.</returns>
-    /// <exception cref="ProjectNotFoundException">
+    /// <exception cref="AnswerException">
     /// The project is not registered on this computer; the exception names the path or the distro and the
     /// path that were asked for.
     /// </exception>

@@ -76,10 +76,10 @@ internal sealed class WorkQuery(IDbContextFactory<UsageDbContext> contextFactory
         WorkRecord record;
         // With an id, path and distro are ignored and the store finishes that job alone. A null
         // from the store means the id is unknown or the job is already finished.
-        if (id is { } bookmark)
+        if (id is { } jobId)
         {
-            record = store.Finish(bookmark, finishedAt)
-                     ?? throw new AnswerException(NotOpenMessage(bookmark));
+            record = store.Finish(jobId, finishedAt)
+                     ?? throw new AnswerException(NotOpenMessage(jobId));
         }
         else
         {

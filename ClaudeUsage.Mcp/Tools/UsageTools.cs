@@ -2,7 +2,6 @@ using System.ComponentModel;
 using ClaudeUsage.Mcp.Queries;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using Answers = ClaudeUsage.Mcp.Answers;
 
 namespace ClaudeUsage.Mcp.Tools;
 

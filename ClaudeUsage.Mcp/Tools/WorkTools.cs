@@ -4,7 +4,6 @@ using ClaudeUsage.Mcp.Projects;
 using ClaudeUsage.Mcp.Queries;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using Answers = ClaudeUsage.Mcp.Answers;
 
 namespace ClaudeUsage.Mcp.Tools;
 
@@ -77,7 +76,7 @@ internal sealed class WorkTools(WorkQuery work, SessionEnvironment session, Time
     [Description(StartWorkDescription)]
     public CallToolResult StartWork(
         [Description(NameDescription)] string name,
-        [Description("The project folder (Windows, or Linux in a WSL session). Defaults to the session's project root.")] string? path = null) =>
+        [Description(TokenTools.PathDescription)] string? path = null) =>
         ToolResults.From(() => work.Start(name, session.PathOr(path), session.DistroName));
 
     /// <summary>
@@ -97,7 +96,7 @@ internal sealed class WorkTools(WorkQuery work, SessionEnvironment session, Time
     [Description(FinishWorkDescription)]
     public CallToolResult FinishWork(
         [Description(IdDescription)] long? id = null,
-        [Description("The project folder (Windows, or Linux in a WSL session). Defaults to the session's project root.")] string? path = null) =>
+        [Description(TokenTools.PathDescription)] string? path = null) =>
         ToolResults.From(() => work.Finish(id, session.PathOr(path), session.DistroName));
 
     /// <summary>
@@ -115,7 +114,7 @@ internal sealed class WorkTools(WorkQuery work, SessionEnvironment session, Time
         OutputSchemaType = typeof(Answers.WorkListAnswer))]
     [Description(ListWorkDescription)]
     public CallToolResult ListWork(
-        [Description("The project folder (Windows, or Linux in a WSL session). Defaults to the session's project root.")] string? path = null,
+        [Description(TokenTools.PathDescription)] string? path = null,
         [Description(SinceDescription)] string? since = null) =>
         ToolResults.From(() => work.List(
             session.PathOr(path),
