@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace ClaudeUsage.Tests;
 
 /// <summary>
-/// The desktop app's rules that need no WPF, on 002's own sources: settings and the usage cache on
+/// The desktop app's rules that need no WPF, on its own sources: settings and the usage cache on
 /// disk, the view that the tray, widget and popup share, the Claude Code commands, and placing and
 /// keeping the taskbar widget.
 /// </summary>

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the Wpf.Ui controls that 002 names, which no registry here serves. The controls are
- * the plain WPF ones under the toolkit's XAML namespace.
+ * Stand-in for the Wpf.Ui controls that the desktop app names, which no registry here serves. The
+ * controls are the plain WPF ones under the toolkit's XAML namespace.
  */
 using System.Windows.Markup;
 
