@@ -81,7 +81,7 @@ public sealed class TaskbarWidgetService : IDisposable
     {
         _settings.WidgetLocked = locked;
         // With no widget window, only the stored setting changes.
-        _attacher.Window?.SetMode(locked ? WidgetInteraction.Passthrough : WidgetInteraction.Editing);
+        _attacher.Window?.SetMode(locked ? WidgetInteraction.Locked : WidgetInteraction.Move);
     }
 
     public void SetEnabled(bool enabled)

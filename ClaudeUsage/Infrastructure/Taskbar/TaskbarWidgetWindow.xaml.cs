@@ -151,23 +151,23 @@ public partial class TaskbarWidgetWindow : Window
         StatusText.Visibility = Visibility.Collapsed;
         UpdateCursor();
 
-        var b5 = top?.Bucket;
-        var b7 = bottom?.Bucket;
+        var topBucket = top?.Bucket;
+        var bottomBucket = bottom?.Bucket;
         // The value is rounded and then clamped, so 99.6 and 130 both become 100. A missing row
         // gives 0 % and a NaN marker, so its bar is empty and has no marker.
-        _pctTop = b5 is null ? 0 : Math.Clamp((int)Math.Round(b5.Utilization), 0, 100);
-        _pctBottom = b7 is null ? 0 : Math.Clamp((int)Math.Round(b7.Utilization), 0, 100);
-        _markTop = b5?.ExhaustionFraction ?? double.NaN;
-        _markBottom = b7?.ExhaustionFraction ?? double.NaN;
-        _bucketTop = b5;
-        _bucketBottom = b7;
+        _pctTop = topBucket is null ? 0 : Math.Clamp((int)Math.Round(topBucket.Utilization), 0, 100);
+        _pctBottom = bottomBucket is null ? 0 : Math.Clamp((int)Math.Round(bottomBucket.Utilization), 0, 100);
+        _markTop = topBucket?.ExhaustionFraction ?? double.NaN;
+        _markBottom = bottomBucket?.ExhaustionFraction ?? double.NaN;
+        _bucketTop = topBucket;
+        _bucketBottom = bottomBucket;
 
         Label5h.Text = top?.Label ?? string.Empty;
         Label7d.Text = bottom?.Label ?? string.Empty;
         PctLabel5h.Text = $"{_pctTop}%";
         PctLabel7d.Text = $"{_pctBottom}%";
-        Info5h.Text = b5?.ResetInText ?? string.Empty;
-        Info7d.Text = b7?.ResetInText ?? string.Empty;
+        Info5h.Text = topBucket?.ResetInText ?? string.Empty;
+        Info7d.Text = bottomBucket?.ResetInText ?? string.Empty;
 
         ApplyBars();
     }
@@ -300,11 +300,11 @@ public partial class TaskbarWidgetWindow : Window
             // 125, the normal part is min(96, 120) = 96 px and the overflow is 24 px. With a
             // fraction of 2, projectedUtil is 50, the normal part is min(240, 120) = 120 px and
             // there is no overflow.
-            var minPixels = Math.Min(trackWidth * pct / projectedUtil, width);
-            var overflowWidth = projectedUtil > 100.0 ? width - minPixels : 0.0;
+            var normalWidth = Math.Min(trackWidth * pct / projectedUtil, width);
+            var overflowWidth = projectedUtil > 100.0 ? width - normalWidth : 0.0;
 
             // Normal fill (fixed blue, non-semantic when utilization-capable)
-            fill.Width = minPixels;
+            fill.Width = normalWidth;
             fill.Background = BrushFillNormal;
 
             // Red overflow segment beyond 100% marker
@@ -313,7 +313,7 @@ public partial class TaskbarWidgetWindow : Window
                 fillOver.Width = overflowWidth;
                 // The margin starts the red segment where the normal part ends, so the two never
                 // overlap.
-                fillOver.Margin = new Thickness(minPixels, 0, 0, 0);
+                fillOver.Margin = new Thickness(normalWidth, 0, 0, 0);
                 fillOver.Background = BrushFillCrit;
                 fillOver.Visibility = Visibility.Visible;
             }

@@ -28,16 +28,16 @@ internal sealed class WidgetDragHandler
 
     public event EventHandler? PlacementChanged;
 
-    public WidgetInteraction Mode { get; set; } = WidgetInteraction.None;
+    public WidgetInteraction Mode { get; set; } = WidgetInteraction.Locked;
 
     /// <summary>Layout the drag gestures act on.</summary>
     public WidgetChildLayout? Layout { get; set; }
 
     private void OnButtonDown(object sender, MouseButtonEventArgs e)
     {
-        // With mode None or no layout the press stays unhandled and no gesture starts, so the
+        // While locked or without a layout the press stays unhandled and no gesture starts, so the
         // following button up raises nothing.
-        if (Mode == WidgetInteraction.None || Layout is null) return;
+        if (Mode == WidgetInteraction.Locked || Layout is null) return;
 
         _gesture = ChildDragGesture.Begin(Layout, Mode);
         // Capture keeps moves and the release arriving at the surface even after the cursor leaves

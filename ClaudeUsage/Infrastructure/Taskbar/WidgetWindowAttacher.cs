@@ -160,7 +160,7 @@ internal sealed class WidgetWindowAttacher : IWidgetAttacher
             return null;
         }
 
-        window.SetMode(_settings.WidgetLocked ? WidgetInteraction.None : WidgetInteraction.Move);
+        window.SetMode(_settings.WidgetLocked ? WidgetInteraction.Locked : WidgetInteraction.Move);
 
         // Has to run before the layout is built, because the layout's constructor already reads
         // the offset map for this taskbar width.

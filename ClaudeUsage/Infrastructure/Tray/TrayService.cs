@@ -290,19 +290,19 @@ public sealed class TrayService : IDisposable
         g.Clear(Drawing.Color.Transparent);
 
         // Three usage tiers: 70 asks for attention, 90 means Claude is nearly out.
-        var goodColor = percent >= 90 ? Drawing.Color.FromArgb(196, 48, 48)
+        var tierColor = percent >= 90 ? Drawing.Color.FromArgb(196, 48, 48)
                       : percent >= 70 ? Drawing.Color.FromArgb(210, 120, 0)
                       : Drawing.Color.FromArgb(0, 120, 212);
 
-        // Background ring: low alpha of the good color
-        using var bgBrush = new Drawing.SolidBrush(Drawing.Color.FromArgb(60, goodColor));
+        // Background ring: low alpha of the tier color
+        using var bgBrush = new Drawing.SolidBrush(Drawing.Color.FromArgb(60, tierColor));
         // The ring spans 4 to 60 pixels of the 64-pixel canvas, and the hole from 18 to 46 leaves
         // a band 14 pixels wide.
         g.FillEllipse(bgBrush, 4, 4, 56, 56);
 
         // Foreground arc
         var sweepAngle = 360f * Math.Clamp(percent / 100f, 0f, 1f);
-        using var fgBrush = new Drawing.SolidBrush(goodColor);
+        using var fgBrush = new Drawing.SolidBrush(tierColor);
         using var path = new Drawing2D.GraphicsPath();
         // The wedge starts at -90 degrees, the top, and sweeps clockwise; 45 percent gives 162
         // degrees, and anything above 100 is clamped to a full circle.
