@@ -8,5 +8,5 @@ namespace ClaudeUsage.Features.Settings;
 public sealed partial class ColorPreset : ObservableObject
 {
     public string Hex { get; init; } = string.Empty;
-    [ObservableProperty] public bool _isSelected;
+    [ObservableProperty] private bool _isSelected;
 }

@@ -78,12 +78,11 @@ public sealed partial class UpdateSectionViewModel : ObservableObject
     private void ShowPendingUpdate()
     {
         PendingVersion = _updateService.PendingUpdateVersion;
-        var version = PendingVersion;
         // A null version leaves the current status text as it is, so a text such as "Aktuell"
         // stays visible.
-        if (version is not null)
+        if (PendingVersion is not null)
         {
-            UpdateStatus = $"Update {version} bereit.";
+            UpdateStatus = $"Update {PendingVersion} bereit.";
         }
     }
 

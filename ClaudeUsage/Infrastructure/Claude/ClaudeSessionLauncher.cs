@@ -29,7 +29,7 @@ public static class ClaudeSessionLauncher
     /// <summary>Runs one hidden prompt in the background, so Claude Code refreshes its token.</summary>
     public static void RefreshTokenSilently()
     {
-        if (new ExecutableLocator().Find("claude") is { } claude)
+        if (new ExecutableLocator().Find(ClaudeCodeCommands.ClaudeProgram) is { } claude)
         {
             _ = new ProcessRunner().RunAsync(new ProcessCall(claude, ["-p", "ok"]));
         }

@@ -27,7 +27,7 @@ public sealed class ClaudeCodeTargets
     {
         List<ClaudeCodeTarget> targets = [];
 
-        if (this.locator.Find("claude") is { } native)
+        if (this.locator.Find(ClaudeCodeCommands.ClaudeProgram) is { } native)
         {
             targets.Add(ClaudeCodeTarget.Windows(native));
         }

@@ -27,7 +27,7 @@ public sealed class ExecutableLocator : IExecutableLocator
         string name, string path, string? pathExt, Func<string, bool> fileExists)
     {
         // An unset or blank PATHEXT falls back to DefaultPathExt.
-        string[] extensions = (string.IsNullOrWhiteSpace(pathExt) ? DefaultPathExt : pathExt!)
+        string[] extensions = (string.IsNullOrWhiteSpace(pathExt) ? DefaultPathExt : pathExt)
             .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         foreach (string raw in path.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))

@@ -41,7 +41,7 @@ public sealed class ProcessRunner : IProcessRunner
         {
             process.Start();
         }
-        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception)
+        catch (System.ComponentModel.Win32Exception exception)
         {
             // Win32Exception covers a program that cannot be started, such as a file name that
             // does not exist; other exceptions propagate.
@@ -82,11 +82,9 @@ public sealed class ProcessRunner : IProcessRunner
 
         int exitCode = process.ExitCode;
 
-        byte[] outBytes = await stdout.ConfigureAwait(false);
-        string output = ConsoleOutput.Decode(outBytes);
-        byte[] errBytes = await stderr.ConfigureAwait(false);
+        string output = ConsoleOutput.Decode(await stdout.ConfigureAwait(false));
 
-        return new ProcessResult(exitCode, output, ConsoleOutput.Decode(errBytes));
+        return new ProcessResult(exitCode, output, ConsoleOutput.Decode(await stderr.ConfigureAwait(false)));
     }
 
     private static async Task<byte[]> ReadAllAsync(Stream stream)

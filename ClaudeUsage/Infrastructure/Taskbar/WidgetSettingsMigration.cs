@@ -37,7 +37,7 @@ internal static class WidgetSettingsMigration
         // Example: 150 px at scale 1.5 is raised to 180 px and stored as 120 DIP.
         if (legacyWidthPixels is { } pixels) widthDip = Math.Clamp(pixels, WidgetPlacement.MinWidthPixels, WidgetPlacement.MaxWidthPixels) / scale;
         if (widgetLeft is { } left)
-            offsetDip = OffsetFromLeft(primary, left, widthDip * scale) ?? 4d;
+            offsetDip = OffsetFromLeft(primary, left, widthDip * scale) ?? WidgetOffsetMap.DefaultOffsetDip;
         return new WidgetMigrationResult(offsetDip, widthDip, true);
     }
 }

@@ -243,7 +243,7 @@ internal sealed class WidgetWindowAttacher : IWidgetAttacher
         // that is present replaces it.
         var result = WidgetSettingsMigration.Migrate(
             _settings.WidgetLeft, _settings.LegacyWidgetWidth,
-            _settings.LegacyWidgetOffset ?? 4d, _settings.WidgetWidth, primary);
+            _settings.LegacyWidgetOffset ?? WidgetOffsetMap.DefaultOffsetDip, _settings.WidgetWidth, primary);
         if (!result.Changed) return;
 
         _logger.LogInformation(

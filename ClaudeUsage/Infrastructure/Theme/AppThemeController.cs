@@ -5,7 +5,6 @@
  */
 using System.Windows;
 using Wpf.Ui.Appearance;
-using WpfAppTheme = Wpf.Ui.Appearance.ApplicationTheme;
 
 namespace ClaudeUsage.Infrastructure.Theme;
 

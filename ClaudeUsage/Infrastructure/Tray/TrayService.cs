@@ -176,8 +176,7 @@ public sealed class TrayService : IDisposable
             return;
         }
 
-        var source = CreateRingBitmapSource(percent);
-        _mainWindow.Icon = source;
+        _mainWindow.Icon = CreateRingBitmapSource(percent);
     }
 
     public void ShowPopup(System.Windows.Point? widgetCenterScreen = null)
