@@ -4,7 +4,7 @@
  */
 namespace ClaudeUsage.Infrastructure.Taskbar;
 
-/// <summary>登记一个恢复动作，进程退出时兜底执行。</summary>
+/// <summary>Holds one restore action and runs it when the process exits, if nothing ran it before.</summary>
 internal static class TaskListRestore
 {
     private static Action? _pending;
@@ -15,12 +15,12 @@ internal static class TaskListRestore
         AppDomain.CurrentDomain.ProcessExit += (_, _) => RestoreNow();
     }
 
-    /// <summary>登记恢复动作；重复登记覆盖前一个。</summary>
+    /// <summary>Holds the restore action; a later one replaces the earlier one.</summary>
     public static void Register(Action restore) => Volatile.Write(ref _pending, restore);
 
-    /// <summary>只在仍持有同一个恢复动作时撤销它，避免误删后来登记的新动作。</summary>
+    /// <summary>Drops the action only while it is still the one held, so a newer one stays.</summary>
     public static void Clear(Action restore) => Interlocked.CompareExchange(ref _pending, null, restore);
 
-    /// <summary>执行并清空。幂等：多条退出路径只会执行一次。</summary>
+    /// <summary>Runs and clears it. Idempotent: of several exit paths only the first runs it.</summary>
     public static void RestoreNow() => Interlocked.Exchange(ref _pending, null)?.Invoke();
 }

@@ -95,7 +95,8 @@ public partial class TaskbarWidgetWindow : Window
         Track5h.SizeChanged += (_, _) => ApplyBars();
         Track7d.SizeChanged += (_, _) => ApplyBars();
 
-        // 弹出右键菜单前把本窗口提到前台，否则菜单可能被上一个前台窗口盖住。
+        // The window comes to the foreground before its context menu opens; otherwise the
+        // previous foreground window may cover the menu.
         ContentGrid.ContextMenuOpening += (_, _) =>
             TaskbarNative.SetForegroundWindow(new WindowInteropHelper(this).Handle);
 
@@ -132,7 +133,7 @@ public partial class TaskbarWidgetWindow : Window
         PctLabel7d.Foreground = brush;
     }
 
-    /// <summary>显示状态文字，代替进度条。</summary>
+    /// <summary>Shows a status text in place of the bars.</summary>
     public void ShowStatus(string message, bool canStartSession = false)
     {
         // canStartSession selects ClickToStart, which shows a hand cursor and lets a left click in
@@ -243,7 +244,7 @@ public partial class TaskbarWidgetWindow : Window
         LockStateChanged?.Invoke(this, _mode == WidgetInteraction.Locked);
     }
 
-    /// <summary>锁定状态下单击用于启动会话。</summary>
+    /// <summary>While locked, a click starts a session.</summary>
     private void OnLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Clicks are ignored while moving or resizing, so releasing a drag never starts a session.

@@ -60,25 +60,28 @@ internal sealed class WidgetAttachController : IDisposable
         _displayTimer.Tick += (_, _) => OnDisplayTick();
     }
 
-    /// <summary>用户是否打开了"显示任务栏浮窗"。</summary>
+    /// <summary>Whether the user has switched the taskbar widget on.</summary>
     public bool IsEnabled { get; private set; }
 
-    /// <summary>当前挂着的那次附着；没挂着（没开或挂不上）时为空。</summary>
+    /// <summary>The current attachment; null while switched off or failing to attach.</summary>
     public WidgetAttachment? Current { get; private set; }
 
-    /// <summary>打开小组件：立刻尝试挂；挂不上就走统一的计时重试。</summary>
+    /// <summary>Switches the widget on: attaches at once; on failure the timed retry takes over.</summary>
     public void Enable()
     {
         IsEnabled = true;
         if (Current is not null || _retryTimer.IsEnabled)
         {
-            // 已经挂着，或者重试计时器正在跑：等它的下一拍就够了。
+            // Already attached, or the retry timer is running: its next tick is enough.
             return;
         }
         TryAttach();
     }
 
-    /// <summary>关闭小组件：停掉重试/显示变化计时器，拆掉当前附着（连同布局计时器）。</summary>
+    /// <summary>
+    /// Switches the widget off: stops the retry and display-change timers and detaches the current
+    /// attachment, layout timer included.
+    /// </summary>
     public void Disable()
     {
         IsEnabled = false;
@@ -89,7 +92,7 @@ internal sealed class WidgetAttachController : IDisposable
         DetachCurrent();
     }
 
-    /// <summary>先拆再重新找父窗口挂上去（切换任务栏/重启 Explorer）。</summary>
+    /// <summary>Detaches, then finds the parent and attaches again (taskbar switch, Explorer restart).</summary>
     public void Reattach()
     {
         // Does nothing while disabled, so a late event cannot bring back an attachment after
@@ -99,7 +102,7 @@ internal sealed class WidgetAttachController : IDisposable
         TryAttach();
     }
 
-    /// <summary>`TaskbarCreated`（Explorer 重建了任务栏）：重新挂一遍。</summary>
+    /// <summary>`TaskbarCreated` (Explorer rebuilt the taskbar): attaches again.</summary>
     public void OnTaskbarCreated()
     {
         if (!IsEnabled) return;
@@ -107,7 +110,7 @@ internal sealed class WidgetAttachController : IDisposable
         Reattach();
     }
 
-    /// <summary>显示器变化：防抖延迟后重新挂一遍；没开小组件时忽略。</summary>
+    /// <summary>Display change: attaches again after a debounce delay; ignored while switched off.</summary>
     public void OnDisplaySettingsChanged()
     {
         if (!IsEnabled) return;
@@ -117,7 +120,10 @@ internal sealed class WidgetAttachController : IDisposable
         _displayTimer.Start();
     }
 
-    /// <summary>短计时器：看当前挂着的父窗口还在不在、当前任务栏是不是同一个；是才量尺寸重排。</summary>
+    /// <summary>
+    /// The short timer: checks that the parent window still exists and that the taskbar is the same
+    /// one; only then measures and lays out again.
+    /// </summary>
     public void Relayout()
     {
         var attachment = Current;
@@ -134,7 +140,7 @@ internal sealed class WidgetAttachController : IDisposable
         }
 
         var snapshot = _locator.Locate(_chosenTaskbar());
-        if (snapshot is null) return; // 这一拍读不到就等下一拍，不去动挂着的窗口
+        if (snapshot is null) return; // nothing read this tick: wait for the next, leave the window
 
         if (snapshot.Handle != parent)
         {
@@ -146,7 +152,7 @@ internal sealed class WidgetAttachController : IDisposable
 
         if (snapshot == attachment.Layout.Snapshot && !attachment.Host.NeedsPlacement)
         {
-            return; // 任务栏没变、也没有待定的摆放：不必每 200ms 重排一遍。
+            return; // same taskbar and no pending placement: no need to lay out every 200 ms
         }
 
         attachment.Layout.Refresh(snapshot);
@@ -183,7 +189,8 @@ internal sealed class WidgetAttachController : IDisposable
         Exception? attachError = null;
         try
         {
-            // 选中主任务栏那种默认情况，主任务栏就是 snapshot，这里就不量第二遍。
+            // With the primary taskbar chosen, the default, snapshot is the primary one and is not
+            // measured twice.
             var main = chosen is null ? snapshot : _locator.Locate(null);
             // The snapshot may be null when no taskbar was located; it is passed to Attach as is,
             // and a null result counts as a failure.
@@ -214,13 +221,17 @@ internal sealed class WidgetAttachController : IDisposable
         _failedAttempts = 0;
     }
 
-    /// <summary>挂不上(打开 / 切任务栏 / 重连当口)：每 2 秒重试，直到上了或者关掉小组件。</summary>
+    /// <summary>
+    /// Attaching failed (switching on, changing taskbar, reconnecting): retries every 2 s until it
+    /// attaches or the widget is switched off.
+    /// </summary>
     private void OnAttachFailed(TaskbarSnapshot? snapshot, Exception? error)
     {
         _failedAttempts++;
         if (_failedAttempts == 1)
         {
-            // 失败明细只记一次：之后每 2 秒的重试只记调试级，免得日志被重复的警告淹没。
+            // The details are logged once; the retries every 2 s log at Debug, so repeated warnings
+            // do not flood the log.
             _logger.LogWarning(
                 error, "Widget attach failed (taskbar {Taskbar}, composited {Composited}), retrying every {Seconds} s",
                 snapshot?.Handle ?? IntPtr.Zero, snapshot?.IsComposited, RetryInterval.TotalSeconds);
@@ -233,7 +244,7 @@ internal sealed class WidgetAttachController : IDisposable
         _retryTimer.Start();
     }
 
-    /// <summary>记下挂上的父窗口类名、句柄和之前失败的次数。</summary>
+    /// <summary>Logs the parent's class and handle and the failed attempts before it.</summary>
     private void LogAttached(WidgetAttachment attachment, int failedAttempts) =>
         _logger.LogInformation(
             "Widget attached as a child of {ParentClass} {Parent} after {Failed} failed attempts",
@@ -246,7 +257,8 @@ internal sealed class WidgetAttachController : IDisposable
         var attachment = Current;
         if (attachment is null) return;
 
-        // 置空放在拆之前：释放途中如果再被触发（布局计时器/显示变化）也看不到一份"还挂着但说不清状态"的挂件。
+        // Cleared before detaching, so a layout tick or display change during the teardown never
+        // sees a half-detached attachment.
         Current = null;
         _attacher.Detach();
     }
