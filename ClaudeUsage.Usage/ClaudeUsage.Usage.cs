@@ -249,7 +249,7 @@ internal static class UsageResponseNotes
     /// </summary>
     private static readonly HashSet<string> KnownLimitKinds = new(StringComparer.Ordinal)
     {
-        "session", "weekly_all", "weekly_scoped",
+        UsageResponseMapper.SessionKind, "weekly_all", UsageResponseMapper.WeeklyScopedKind,
     };
 
     /// <returns>An empty list when the response carried nothing worth reporting.</returns>
