@@ -38,7 +38,7 @@ internal sealed class TaskbarCreatedListener : IDisposable
         // taking focus.
         var parameters = new HwndSourceParameters("TaskbarCreatedListener")
         {
-            WindowStyle = unchecked((int)0x80000000), // WS_POPUP
+            WindowStyle = TaskbarNative.WS_POPUP,
             ExtendedWindowStyle = 0x00000080 | 0x08000000, // WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE
             Width = 0,
             Height = 0,
