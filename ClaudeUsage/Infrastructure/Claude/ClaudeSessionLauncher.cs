@@ -15,7 +15,7 @@ public static class ClaudeSessionLauncher
     {
         try
         {
-            Process.Start(new ProcessStartInfo("cmd.exe", "/k claude")
+            Process.Start(new ProcessStartInfo("cmd.exe", $"/k {ClaudeCodeCommands.ClaudeProgram}")
             {
                 UseShellExecute = true,
                 WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
